@@ -17,7 +17,11 @@ namespace TrackMasters.Shared
             CITY,
             DESERT,
             VILLAGE,
-            ICE
+            ICE,
+            Town,
+            Alpine,
+            Underwater,
+            Radio
         }
 
         public enum ELightSettingType

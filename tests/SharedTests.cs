@@ -104,11 +104,11 @@ namespace TrackMasters.Tests
         {
             SerializationReadyTrack written = MakeTrack();
             written.customTrackElements.Clear();
-            TrackDecoder.SetCompatibilityVersion(10);
+            TrackDecoder.SetCompatibilityVersion(9);
             try
             {
                 SerializationReadyTrack track = TrackDecoder.DeserializeTrack(Written(written));
-                Assert.Equal((10, "Cal", 4), (track.trackInfo.version, track.trackInfo.BestScoreHolder, track.trackElements.Count));
+                Assert.Equal((9, "AB12", "Cal", 4), (track.trackInfo.version, track.trackInfo.onlineID, track.trackInfo.BestScoreHolder, track.trackElements.Count));
                 Assert.Equal(DEMO, track.encryptedDemo);
             }
             finally

@@ -54,6 +54,8 @@ namespace TrackMasters.Tests
             Assert.Equal((TrackInfo.EEnvironmentType.DESERT, TrackInfo.ELightSettingType.NOON, TrackInfo.EValidity.VALID), (info.environment, info.lightSetting, info.validity));
             Assert.Equal((TrackDecoder.TRACK_MAJOR_VERSION, false, CREATED, true, (byte)2), (info.version, info.isProtected, info.createTime, info.containsCustomTrackparts, info.rotation));
             Assert.Equal(new[] { "Cal", "Bea" }, Holders(info.leaderboard));
+            // a preview that ends with the header's first letter
+            Assert.Equal("Canyon", TrackDecoder.ParseHeaders(TrackDecoder.SerializeTrack(Encoding.ASCII.GetBytes("PNGT"), MakeTrack())).trackName);
         }
 
         static byte[] Header(byte version, Action<BinaryWriter> fields)

@@ -103,6 +103,7 @@ namespace TrackMasters.Shared
                     }
                     else
                     {
+                        br.BaseStream.Position -= j; // look again from the byte after the partial match's start
                         j = 0;
                         ++i;
                     }
@@ -130,6 +131,7 @@ namespace TrackMasters.Shared
                     }
                     else
                     {
+                        br.BaseStream.Position -= j; // look again from the byte after the partial match's start
                         j = 0;
                         ++i;
                     }
@@ -246,6 +248,7 @@ namespace TrackMasters.Shared
                     }
                     else
                     {
+                        br.BaseStream.Position -= j; // look again from the byte after the partial match's start
                         j = 0; // no match, keep looking for header!
                     }
                 }

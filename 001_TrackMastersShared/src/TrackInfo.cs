@@ -122,7 +122,7 @@ namespace TrackMasters.Shared
 
 			public byte AddRecord( Record record )
 			{
-                byte recordIdx = 0;
+                byte recordIdx = Length; // stays past the end when the record is not placed
                 bool found = false;
                 Record recordCatcher = record;
 				for(byte i = 0; i < Length; i++)

@@ -330,7 +330,8 @@ namespace TrackMasters.TRK
                         }
                         int arrivalIndex = GetIndex(nextpiece.x + offsetX, nextpiece.y, nextpiece.z + offsetZ);
                         bool cleared = false;
-                        if(buffer[arrivalIndex] != null)
+                        bool insideGrid = nextpiece.x + offsetX >= 0 && nextpiece.x + offsetX < GRID_SIZE_X && nextpiece.z + offsetZ >= 0 && nextpiece.z + offsetZ < GRID_SIZE_Z;
+                        if(insideGrid && buffer[arrivalIndex] != null)
                         {
                             // Only a plain or walled straight road gives way; the arrival then
                             // takes that neighbour's slot while keeping its own coordinates, and
@@ -344,7 +345,7 @@ namespace TrackMasters.TRK
                             }
                         }
 
-                        // With no straight road beside it, the arrival is downgraded to ABSENT and
+                        // With no straight road beside it on the grid, the arrival is downgraded to ABSENT and
                         // written back into its own cell, so no finish piece is placed there.
                         if (!cleared)
                         {

@@ -85,6 +85,7 @@ namespace TrackMasters.Tests
             Assert.Equal(TrackInfo.EValidity.WRONG_VERSION, v5.validity);
 
             Assert.Equal(TrackInfo.EValidity.DAMAGED, TrackDecoder.ParseHeaders(Header(8, bw => bw.Write("Cut"))).validity);
+            Assert.Equal(TrackInfo.EValidity.DAMAGED, TrackDecoder.ParseHeaders(Header(11, bw => bw.Write("Cut"))).validity);
             Assert.Throws<TrackDecoder.TrackVersionMismatchException>(() => TrackDecoder.ParseHeaders(Header(12, bw => { })));
             Assert.Throws<TrackDecoder.DecodingErrorException>(() => TrackDecoder.ParseHeaders(Encoding.UTF8.GetBytes("TRACK, but no header")));
         }

@@ -240,7 +240,7 @@ namespace TrackMasters.Shared
             if(version > 8) //after version 8 starts track data with a header so can compare
             {
                 byte j = 0;
-                while(j < FILE_TRACK_DATA_START_HEADER.Length) //matching header
+                while(j < FILE_TRACK_DATA_START_HEADER.Length && br.BaseStream.Position < br.BaseStream.Length) //matching header, up to the end of a cut-off file
                 {
                     if(Encoding.UTF8.GetString (new byte [] { br.ReadByte () })[0] == FILE_TRACK_DATA_START_HEADER[j])
                     {

@@ -1,5 +1,5 @@
 // Stand-in for the LSRutil library's track, which no registry serves: only the members that
-// 002_TrackMastersTRK calls, filled by TrkReader from a stunt-rally .trk file.
+// TrackMasters.TRK calls, filled by TrkReader from a stunt-rally .trk file.
 using System.Collections.Generic;
 
 namespace LSRutil

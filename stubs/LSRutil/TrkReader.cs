@@ -1,5 +1,5 @@
 // Stand-in for the LSRutil library's .trk reader, which no registry serves: reads the layout set out
-// in shared/lsr-trk-format.md, with only the member that 002_TrackMastersTRK calls.
+// in shared/lsr-trk-format.md, with only the member that TrackMasters.TRK calls.
 using System.IO;
 using System.Text;
 

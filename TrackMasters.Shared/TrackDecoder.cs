@@ -535,9 +535,9 @@ namespace TrackMasters.Shared
                     {
                         TrackInfo.Record record = leaderboard [i];
                         result.AddRange(BitConverter.GetBytes( record.FinishTime ) );
-                        byte[] encryptedScoreHolder = Encoding.UTF8.GetBytes( record.ScoreHolder );
-                        result.Add((byte)encryptedScoreHolder.Length);
-                        result.AddRange (encryptedScoreHolder);
+                        byte[] scoreHolderBytes = Encoding.UTF8.GetBytes( record.ScoreHolder );
+                        result.Add((byte)scoreHolderBytes.Length);
+                        result.AddRange (scoreHolderBytes);
                     }
                     result.AddRange (trackBuffer.Skip ((int)br.BaseStream.Position).ToArray ());
                     trackBuffer = result.ToArray ();

@@ -129,17 +129,17 @@ namespace TrackMasters.Shared
 				{
 					if (found)
 					{
-						Record newRecord = this[i];
+						Record displacedRecord = this[i];
 						this[i] = recordCatcher;
-						recordCatcher = newRecord;
+						recordCatcher = displacedRecord;
 						continue;
 					}
 
 					if(this[i].FinishTime > record.FinishTime)
 					{
-						Record newRecord = this[i];
+						Record displacedRecord = this[i];
 						this[i] = record;
-						recordCatcher = newRecord;
+						recordCatcher = displacedRecord;
                         recordIdx = i;
 						found = true;
 					}

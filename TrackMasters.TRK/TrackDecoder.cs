@@ -120,16 +120,16 @@ namespace TrackMasters.TRK
                 // Source pieces are indexed [x][y][z], and inner arrays are allocated only when an
                 // element needs them, so the lookups below use ?. to treat unallocated rows as
                 // empty.
-                LSRutil.TrackElement[][][] stractPieces = new LSRutil.TrackElement[GRID_SIZE_X][][];
+                LSRutil.TrackElement[][][] strkPieces = new LSRutil.TrackElement[GRID_SIZE_X][][];
                 foreach(LSRutil.TrackElement element in elements)
                 {
                     try
                     {
-                        if (stractPieces[element.X] == null)
-                            stractPieces[element.X] = new LSRutil.TrackElement[GRID_MAX_STACK_HEIGHT][];
-                        if (stractPieces[element.X][element.Y] == null)
-                            stractPieces[element.X][element.Y] = new LSRutil.TrackElement[GRID_SIZE_Z];
-                        stractPieces[element.X][element.Y][element.Z] = element;
+                        if (strkPieces[element.X] == null)
+                            strkPieces[element.X] = new LSRutil.TrackElement[GRID_MAX_STACK_HEIGHT][];
+                        if (strkPieces[element.X][element.Y] == null)
+                            strkPieces[element.X][element.Y] = new LSRutil.TrackElement[GRID_SIZE_Z];
+                        strkPieces[element.X][element.Y][element.Z] = element;
                     }
                     catch(IndexOutOfRangeException)
                     {
@@ -172,7 +172,7 @@ namespace TrackMasters.TRK
                                     // A source piece that would fall into the margin aborts the
                                     // whole conversion instead of being dropped; e.g. with offset
                                     // 6, target x 0 looks at source x 12.
-                                    if (stractPieces[cursorX]?[y]?[cursorZ] != null)
+                                    if (strkPieces[cursorX]?[y]?[cursorZ] != null)
                                     {
                                         throw new Exception();
                                     }
@@ -195,7 +195,7 @@ namespace TrackMasters.TRK
                             }
 
                             // Check definition
-                            LSRutil.TrackElement tmp = stractPieces[cursorX]?[y]?[cursorZ];
+                            LSRutil.TrackElement strkPiece = strkPieces[cursorX]?[y]?[cursorZ];
 
 
                             sbyte xOffset = 0, zOffset = 0;
@@ -203,27 +203,27 @@ namespace TrackMasters.TRK
                             int rotateOffset = 0;
 
                             // Convert into TM
-                            byte tmid = tmp == null ? ConversionTable.ABSENT : ConversionTable.GetTMId(tmp.xid);
+                            byte tmid = strkPiece == null ? ConversionTable.ABSENT : ConversionTable.GetTMId(strkPiece.xid);
                             bool error = false;
-                            if (tmp != null)
+                            if (strkPiece != null)
                             {
                                 // ABSENT from a real xid (above -1) means pieceMap had no usable
                                 // equivalent. The cell is then written as empty, but it is flagged
                                 // so that blocks are still stacked under it when it is above
                                 // ground.
-                                if (tmid == ConversionTable.ABSENT && tmp.xid > -1) // ABSENT means the piece was absent so it won't write any warnings
+                                if (tmid == ConversionTable.ABSENT && strkPiece.xid > -1) // ABSENT means the piece was absent so it won't write any warnings
                                 {
-                                    loggingOutput($"MISSING corresponding element for XID {tmp.xid} AT x{x,-3} y{y,-3} z{z,-3}");
+                                    loggingOutput($"MISSING corresponding element for XID {strkPiece.xid} AT x{x,-3} y{y,-3} z{z,-3}");
                                     error = true; // Not really needed but... flag it anyways
                                 }
-                                else if (tmp.xid > -1)
+                                else if (strkPiece.xid > -1)
                                 {
-                                    loggingOutput($"XID {tmp.xid} {tmp.pos,10} => TMID {tmid} (x{x,-3} y{y,-3} z{z,-3})");
+                                    loggingOutput($"XID {strkPiece.xid} {strkPiece.pos,10} => TMID {tmid} (x{x,-3} y{y,-3} z{z,-3})");
                                 }
 
                                 // LSR rotates clockwise TM rotations go counter clockwise so we subtract
                                 // We invert it because fuck you that's why
-                                switch (tmp.rotation)
+                                switch (strkPiece.rotation)
                                 {
                                     // Each rotation picks a base quarter turn, and for multi-cell
                                     // pieces it shifts the anchor back along x and/or z by the
@@ -250,7 +250,7 @@ namespace TrackMasters.TRK
 
                             int adjustedCursorX = x + xOffset;
                             int adjustedCursorZ = z + zOffset;
-                            if (tmp != null) // we don't care actually this should never throw because we need the index of the nothing piece
+                            if (strkPiece != null) // we don't care actually this should never throw because we need the index of the nothing piece
                             {
                                 if (adjustedCursorX > GRID_SIZE_X || adjustedCursorZ > GRID_SIZE_Z)
                                     throw new Exception(); // Skill issue if you get here.

@@ -413,8 +413,8 @@ namespace TrackMasters.Shared
                     bw.Write( trackData.trackInfo.rotation );
 
 					bw.Write( Encoding.UTF8.GetBytes( FILE_TRACK_DATA_START_HEADER ) );
-					bw.Write( (byte)16 );//size x
-					bw.Write( (byte)16 );//size z
+					bw.Write( GRID_SIZE_X );//size x
+					bw.Write( GRID_SIZE_Z );//size z
 
 					foreach( TrackElement trackElement in trackData.trackElements )
 					{
@@ -512,7 +512,7 @@ namespace TrackMasters.Shared
                     br.ReadInt64();
                     br.ReadDouble();
                     br.ReadString();
-					for( int i = 0; i < 4; i++ )
+					for( int i = 0; i < ID_LENGTH; i++ )
 					{
 							br.ReadByte();
 					}

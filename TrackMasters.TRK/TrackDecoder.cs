@@ -87,11 +87,11 @@ namespace TrackMasters.TRK
                     trackName = trackName,
                     author = $"Lego Stunt Rally (LSRUtil v{TrackDecoder.TRK_DECODER_VERSION})",
                     id = Guid.NewGuid(),
-                    leaderboard = new TrackInfo.Leaderboard(10),
+                    leaderboard = new TrackInfo.Leaderboard(TrackInfo.LEADERBOARD_DEFAULT_LENGTH),
                     environment = ConversionTable.GetTMTheme(tempTrack.theme),
                     validity = TrackInfo.EValidity.VALID,
                     lightSetting = (TrackInfo.ELightSettingType)((byte)tempTrack.time * 2),
-                    version = 11,
+                    version = TrackMasters.Shared.TrackDecoder.TRACK_MAJOR_VERSION,
                     isProtected = false,
                     createTime = DateTime.Now
                 };

@@ -92,7 +92,6 @@ namespace TrackMasters.Shared
         {
             char[] header = FILE_MAGIC_HEADER.ToCharArray ();
             int j = 0;
-            int i = 0; 
             while (j != header.Length)
             {
                 try
@@ -105,7 +104,6 @@ namespace TrackMasters.Shared
                     {
                         br.BaseStream.Position -= j; // look again from the byte after the partial match's start
                         j = 0;
-                        ++i;
                     }
                 }
                 catch(IOException e)
@@ -120,7 +118,6 @@ namespace TrackMasters.Shared
         {
             char[] header = FILE_DEMO_START_HEADER.ToCharArray();
             int j = 0;
-            int i = 0;
             while (j != header.Length)
             {
                 try
@@ -133,7 +130,6 @@ namespace TrackMasters.Shared
                     {
                         br.BaseStream.Position -= j; // look again from the byte after the partial match's start
                         j = 0;
-                        ++i;
                     }
                 }
                 catch (IOException e)
@@ -334,7 +330,6 @@ namespace TrackMasters.Shared
             }
 
             int gridHeight = GRID_MAX_STACK_HEIGHT;
-            byte version = decodedInfo.version;
 
             int i = 0;
             int j = 0;
@@ -519,14 +514,12 @@ namespace TrackMasters.Shared
 
                     result.AddRange (trackBuffer.Take ((int)br.BaseStream.Position));
 
-                    int nameholderCounter = 0;
                     {
                         int leaderboardLength = br.ReadByte ();
                         for(int i = 0; i < leaderboardLength; i++)
                         {
 							br.ReadDouble();
-                            nameholderCounter += 8;
-                            nameholderCounter += Encoding.UTF8.GetBytes (br.ReadString ()).Length + 1;
+                            br.ReadString ();
                         }
                     }
 

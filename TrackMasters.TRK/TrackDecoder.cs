@@ -296,8 +296,7 @@ namespace TrackMasters.TRK
                                 loggingOutput($"WROTE {tmid} (x:{x,-3} y:{y} z:{z,-3}) WITH ROTATION {rotateOffset}");
                             }
 
-                            var index = GetIndex(x,y,z);
-                            buffer[index] = convertedPiece;
+                            buffer[GetIndex(x, y, z)] = convertedPiece;
                         }
 
                 // The queue drains in FIFO order and each entry overwrites its target slot, so a

@@ -77,7 +77,7 @@ namespace TrackMasters.TRK
             using(MemoryStream ms = new MemoryStream(binaryData))
             {
                 // Cursed
-                LSRutil.Track tempTrack = new TrkReader().ReadTrack(ms);
+                LSRutil.Track track = new TrkReader().ReadTrack(ms);
                 // Every call gets a fresh Guid and the current time, so decoding the same bytes
                 // twice yields two distinct tracks. The light setting is the source time value
                 // doubled, e.g. time 1 becomes setting 2, while leaderboard, validity and version
@@ -88,9 +88,9 @@ namespace TrackMasters.TRK
                     author = $"Lego Stunt Rally (LSRUtil v{TrackDecoder.TRK_DECODER_VERSION})",
                     id = Guid.NewGuid(),
                     leaderboard = new TrackInfo.Leaderboard(TrackInfo.LEADERBOARD_DEFAULT_LENGTH),
-                    environment = ConversionTable.GetTMTheme(tempTrack.theme),
+                    environment = ConversionTable.GetTMTheme(track.theme),
                     validity = TrackInfo.EValidity.VALID,
-                    lightSetting = (TrackInfo.ELightSettingType)((byte)tempTrack.time * 2),
+                    lightSetting = (TrackInfo.ELightSettingType)((byte)track.time * 2),
                     version = TrackMasters.Shared.TrackDecoder.TRACK_MAJOR_VERSION,
                     isProtected = false,
                     createTime = DateTime.Now
